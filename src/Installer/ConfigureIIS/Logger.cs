@@ -1,0 +1,7 @@
+namespace ConfigureIIS
+{
+    internal static class Logger
+    {
+        public static void Log(string msg) { }
+    }
+}

@@ -99,6 +99,7 @@ namespace ConfigureIIS
                     object[] oAppPoolParams = { (int)0, appPoolName, true };
                     oDE.Invoke("AppCreate3", oAppPoolParams);
                     oDE.Properties["AppIsolated"][0] = "2";
+                    oDE.CommitChanges();
                 }
             }
         }

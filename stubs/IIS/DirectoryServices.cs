@@ -21,8 +21,9 @@ namespace System.DirectoryServices
         public DirectoryEntry(string path)
         {
             string rest = path.Substring("IIS://".Length);
-            machine = rest.Substring(0, rest.IndexOf('/'));
-            location = rest.Substring(rest.IndexOf('/'));
+            int slash = rest.IndexOf('/');
+            machine = rest.Substring(0, slash);
+            location = rest.Substring(slash);
         }
 
         public string Name

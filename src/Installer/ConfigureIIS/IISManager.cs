@@ -93,10 +93,10 @@ namespace ConfigureIIS
             if (IISVersion >= 6)
             {
                 DirectoryEntry oDE = new DirectoryEntry(metabasePath);
-                string schemaClassName = oDE.SchemaClassName.ToString();
+                string schemaClassName = oDE.SchemaClassName;
                 if (schemaClassName.EndsWith("VirtualDir"))
                 {
-                    object[] oAppPoolParams = { (int)0, appPoolName, true };
+                    object[] oAppPoolParams = { 0, appPoolName, true };
                     oDE.Invoke("AppCreate3", oAppPoolParams);
                     oDE.Properties["AppIsolated"][0] = "2";
                     oDE.CommitChanges();
@@ -113,11 +113,11 @@ namespace ConfigureIIS
             {
                 if (child.SchemaClassName.ToUpper() == "IIsWebServer".ToUpper())
                 {
-                    metaPath = child.Path.ToString();
+                    metaPath = child.Path;
                     DirectoryEntry childEntry = new DirectoryEntry(metaPath);
                     if (childEntry.Properties["ServerComment"].Value.ToString().ToUpper() == siteName.ToUpper())
                     {
-                        SiteNum = int.Parse(child.Name.ToString());
+                        SiteNum = int.Parse(child.Name);
                         return SiteNum;
                     }
                 }
@@ -133,7 +133,7 @@ namespace ConfigureIIS
             {
                 if (child.SchemaClassName.ToUpper() == "IIsWebServer".ToUpper())
                 {
-                    metaPath = child.Path.ToString();
+                    metaPath = child.Path;
                     DirectoryEntry childEntry = new DirectoryEntry(metaPath);
                     siteNames += childEntry.Properties["ServerComment"].Value + ";";
                 }
@@ -174,9 +174,9 @@ namespace ConfigureIIS
             {
                 if (child.SchemaClassName.ToUpper() == "IIsWebServer".ToUpper())
                 {
-                    String metaPath = child.Path.ToString();
+                    String metaPath = child.Path;
                     DirectoryEntry childEntry = new DirectoryEntry(metaPath);
-                    if (childEntry.Name.ToUpper() == webSiteNum.ToString().ToUpper())
+                    if (childEntry.Name == webSiteNum.ToString())
                     {
                         websites = child;
                         break;

@@ -105,20 +105,14 @@ namespace ConfigureIIS
         }
         public int GetSiteNumBySiteName(String serverName, String siteName)
         {
-            int SiteNum;
-
             DirectoryEntry de = new DirectoryEntry("IIS://" + serverName + "/w3svc");
-            String metaPath = "";
             foreach (DirectoryEntry child in de.Children)
             {
                 if (child.SchemaClassName.ToUpper() == "IIsWebServer".ToUpper())
                 {
-                    metaPath = child.Path;
-                    DirectoryEntry childEntry = new DirectoryEntry(metaPath);
-                    if (childEntry.Properties["ServerComment"].Value.ToString().ToUpper() == siteName.ToUpper())
+                    if (child.Properties["ServerComment"].Value.ToString().ToUpper() == siteName.ToUpper())
                     {
-                        SiteNum = int.Parse(child.Name);
-                        return SiteNum;
+                        return int.Parse(child.Name);
                     }
                 }
             }
@@ -127,15 +121,12 @@ namespace ConfigureIIS
         public void SaveSitesToRegistry(String serverName)
         {
             DirectoryEntry de = new DirectoryEntry("IIS://" + serverName + "/w3svc");
-            String metaPath = "";
             String siteNames = "";
             foreach (DirectoryEntry child in de.Children)
             {
                 if (child.SchemaClassName.ToUpper() == "IIsWebServer".ToUpper())
                 {
-                    metaPath = child.Path;
-                    DirectoryEntry childEntry = new DirectoryEntry(metaPath);
-                    siteNames += childEntry.Properties["ServerComment"].Value + ";";
+                    siteNames += child.Properties["ServerComment"].Value + ";";
                 }
             }
 
@@ -174,9 +165,7 @@ namespace ConfigureIIS
             {
                 if (child.SchemaClassName.ToUpper() == "IIsWebServer".ToUpper())
                 {
-                    String metaPath = child.Path;
-                    DirectoryEntry childEntry = new DirectoryEntry(metaPath);
-                    if (childEntry.Name == webSiteNum.ToString())
+                    if (child.Name == webSiteNum.ToString())
                     {
                         websites = child;
                         break;
